@@ -226,17 +226,17 @@ namespace GarraLin
         /// Each Allow flag tests one bit of the action mask. A null ac makes every flag false.
         /// </summary>
         [Newtonsoft.Json.JsonIgnore]
-        public bool AllowStart { get => (ac & (int)EnumAllowedActions.start) > 0; }
+        public bool AllowStart { get => (ac & (int)ResponseTypeSessionActions.START) > 0; }
         [Newtonsoft.Json.JsonIgnore]
-        public bool AllowEdit { get => (ac & (int)EnumAllowedActions.edit) > 0; }
+        public bool AllowEdit { get => (ac & (int)ResponseTypeSessionActions.EDIT) > 0; }
         [Newtonsoft.Json.JsonIgnore]
-        public bool AllowClone { get => (ac & (int)EnumAllowedActions.clone) > 0; }
+        public bool AllowClone { get => (ac & (int)ResponseTypeSessionActions.CLONE) > 0; }
         [Newtonsoft.Json.JsonIgnore]
-        public bool AllowView { get => (ac & (int)EnumAllowedActions.view) > 0; }
+        public bool AllowView { get => (ac & (int)ResponseTypeSessionActions.VIEW) > 0; }
         [Newtonsoft.Json.JsonIgnore]
-        public bool AllowDelete { get => (ac & (int)EnumAllowedActions.delete) > 0; }
+        public bool AllowDelete { get => (ac & (int)ResponseTypeSessionActions.DELETE) > 0; }
         [Newtonsoft.Json.JsonIgnore]
-        public bool AllowPurchase { get => (ac & (int)EnumAllowedActions.purchase) > 0; }
+        public bool AllowPurchase { get => (ac & (int)ResponseTypeSessionActions.PURCHASE) > 0; }
 
         [Newtonsoft.Json.JsonIgnore]
         public EnumState SessionImage
@@ -244,29 +244,29 @@ namespace GarraLin
             get
             {
                
-                // Several states share one image. Analyzing and manual review show as analyzing,
-                // while analyzed, manual required and restoring show as restoring.
-                if (st == EnumState.received)
+                // Several states share one image. LOAD and LOADPATTERN show as LOAD, while
+                // STARTED, PACKING and PREPARED show as PREPARED.
+                if (st == EnumState.WAIT)
                 {
-                    return EnumState.received;
+                    return EnumState.WAIT;
                 }
-                else if (st == EnumState.sleepingnew)
+                else if (st == EnumState.EMPTY)
                 {
-                    return EnumState.sleepingnew;
+                    return EnumState.EMPTY;
                 }
-                else if (st == EnumState.created)
+                else if (st == EnumState.INIT)
                 {
-                    return EnumState.created;
+                    return EnumState.INIT;
                 }
-                else if (st == EnumState.analyzing || st == EnumState.manualreview)
+                else if (st == EnumState.LOAD || st == EnumState.LOADPATTERN)
                 {
-                    return EnumState.analyzing;
+                    return EnumState.LOAD;
                 }
-                else if (st == EnumState.analyzed || st == EnumState.manualrequired || st == EnumState.restoring)
+                else if (st == EnumState.STARTED || st == EnumState.PACKING || st == EnumState.PREPARED)
                 {
-                    return EnumState.restoring;
+                    return EnumState.PREPARED;
                 }
-                else if (st == EnumState.completed || st == EnumState.cancelled)
+                else if (st == EnumState.FINISHED || st == EnumState.INVALIDPATTERN)
                 {
                     // st.Value cannot fail here, because the comparison above has already matched
                     // a non-null state.
@@ -274,8 +274,8 @@ namespace GarraLin
                 }
                 else
                 {
-                    // Null and any state not listed above fall back to the restoring image.
-                    return EnumState.restoring;
+                    // Null and any state not listed above fall back to the PREPARED image.
+                    return EnumState.PREPARED;
                 }
             }
         }

@@ -30,11 +30,11 @@ namespace GarraLin
 
         private TaskScheduler scheduler;
 
-        private static string[] SERVER_URL = new string[] { "https://cloud.photofix.example/VGRS/", "http://192.168.178.27/VG_Recovery_Server_DEBUG/" };
-        private static string[] WWW_URL = new string[] { "https://www.photofix.example/", "http://192.168.178.27:81/" };
+        private static string[] SERVER_URL = new string[] { Environment.GetEnvironmentVariable("GARRALIN_SERVER_URL") ?? "https://cloud.photofix.example/VGRS/", "http://192.168.178.27/VG_Recovery_Server_DEBUG/" };
+        private static string[] WWW_URL = new string[] { Environment.GetEnvironmentVariable("GARRALIN_WWW_URL") ?? "https://www.photofix.example/", "http://192.168.178.27:81/" };
         /// <summary>
         /// Selects the entry in SERVER_URL and WWW_URL. Both arrays must stay the same length and
-        /// in the same order.
+        /// in the same order. GARRALIN_SERVER_URL and GARRALIN_WWW_URL, when set, replace entry 0.
         /// </summary>
         private static int ENV = 0;
 
@@ -61,7 +61,7 @@ namespace GarraLin
             SessionListHasChangedEvent?.Invoke();
         }
 
-        public ClientType ClientType = ClientType.TRIAL;
+        public ClientType ClientType = ClientType.CUSTOMER_TRIAL;
 
         public List<string> SessionsWithMissingFiles = new List<string>();
 
@@ -372,7 +372,7 @@ namespace GarraLin
 
             return false;
         }
-        public async Task<ServerResponse> DoRequest(string command, string cid, string guid, JObject parameter, byte[] body)
+        public async Task<ServerResponse> DoRequest(string command, string cid = null, string guid = null, JObject parameter = null, byte[] body = null)
         {
             // Until the startup version check has passed, every public request gets NOT_CONNECTED
             // without touching the network, and the cloud state is left unchanged.
@@ -539,7 +539,7 @@ namespace GarraLin
                         }
 
                         this.ClientType = (ClientType)result.PropertyInt("type");
-                        if (this.ClientType != ClientType.TRIAL)
+                        if (this.ClientType != ClientType.CUSTOMER_TRIAL)
                         {
                             Header = res.ApplicationResource.ABOUTITEM_CLIENTID + ": " + clientID;
                             HeaderSub = "[" + result.PropertyInt("credits") + "]";
@@ -644,13 +644,12 @@ namespace GarraLin
 
                                 bool isRepairwithoutZeros = false;
 
-                                // If every byte equals the first one, or there is at most one
-                                // byte, the chunk is sent as a length only. mode carries the byte
-                                // count and the body goes empty. Example: 4096 zero bytes give
-                                // mode=4096 with a 0-byte body.
-                                for (int i = 1; i < bytes.Length; i++)
+                                // If every byte is zero, the chunk is sent as a length only. mode
+                                // carries the byte count and the body goes empty. Example: 4096
+                                // zero bytes give mode=4096 with a 0-byte body.
+                                for (int i = 0; i < bytes.Length; i++)
                                 {
-                                    if (bytes[i] != bytes[0])
+                                    if (bytes[i] != 0)
                                     {
                                         isRepairwithoutZeros = true;
                                         break;

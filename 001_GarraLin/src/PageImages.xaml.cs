@@ -58,9 +58,9 @@ namespace GarraLin
           try
           {
             ImageType image = args as ImageType;
-            // Mandatory images are never toggled, so they stay marked. The new state comes from
+            // Bought images are never toggled, so they stay marked. The new state comes from
             // the server reply, not from flipping the state locally.
-            if (image != null && image.Checkout != CheckoutState.Mandatory)
+            if (image != null && image.Checkout != CheckoutState.BOUGHT)
             {
               var response = await this.MainPage.DoRequest("MOB_TOGGLECHECKOUT", null, this.GUID, new JObject { { "i", image.Index } });
               if (response.Success)
@@ -148,15 +148,15 @@ namespace GarraLin
             var response = await this.MainPage.DoRequest("MOB_RESETCHECKOUT", null, this.GUID);
             if (response.Success)
             {
-              // Disabling the download first matches the reset. Only Selected images are cleared,
-              // so Mandatory and other states stay as they are.
+              // Disabling the download first matches the reset. Only images in the cart are cleared,
+              // so bought images and other states stay as they are.
               this.ToolbarCommandDownloadImages.Execute = false;
               foreach(ImageGroup group in this.BindingImages)
               {
                 foreach (ImageType image in group)
                 {
-                  if (image.Checkout == CheckoutState.Selected)
-                    image.Checkout = CheckoutState.NotSelected;
+                  if (image.Checkout == CheckoutState.CART)
+                    image.Checkout = CheckoutState.NONE;
                 }
               }
             }
@@ -199,9 +199,9 @@ namespace GarraLin
         if (response.Success)
         {
           int count = response.PropertyInt("count");
-          // The bound is inclusive, so count + 1 groups are requested, indices 0 through count. A
-          // group whose info request fails is skipped, so its index leaves a gap in BindingImages.
-          for (int groupIndex = 0; groupIndex <= count; groupIndex++)
+          // count is the number of groups, so indices 0 through count - 1 are requested. A group
+          // whose info request fails is skipped, so its index leaves a gap in BindingImages.
+          for (int groupIndex = 0; groupIndex < count; groupIndex++)
           {
             ImageGroup group = new ImageGroup(groupIndex);
 
@@ -210,12 +210,12 @@ namespace GarraLin
             {
               foreach (ResponseTypeImage image in response.Response["images"].ToObject<List<ResponseTypeImage>>())
               {
-                // Any image the server reports as Selected turns the download command on after
+                // Any image the server reports as in the cart turns the download command on after
                 // loading. No selected image leaves it off.
-                checkoutActive |= image.ch == CheckoutState.Selected; // in progress condition
+                checkoutActive |= image.ch == CheckoutState.CART; // in progress condition
                 // Bit 0 of md sets the fourth constructor argument. Resolution is shown as width x
                 // height, for example 1920x1080.
-                var item = new ImageType(this, groupIndex, image.id, image.ch, (image.md & 1) > 0, image.cp, image.wd.ToString() + "x" + image.ht.ToString(), image.hth);
+                var item = new ImageType(this, groupIndex, image.id, image.ch, (image.md & 1) > 0, image.gr, image.wd.ToString() + "x" + image.ht.ToString(), image.hth);
                 group.Add(item);
               }
               this.BindingImages.Add(group);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using VGRSCommon;
 using VGRecoveryServer.Common;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
@@ -222,7 +221,7 @@ namespace GarraLin
                                 continue;
                             }
 
-                            if (itemModel.op == ResponseTypeSessionsOperation.Insert) // INSERT
+                            if (itemModel.op == ResponseTypeSessionsOperation.ADD) // INSERT
                             {
                                 // op only marks the kind of change; it is reset so the stored item
                                 // carries no operation when it is sent back on the next request.
@@ -231,7 +230,7 @@ namespace GarraLin
                                 // batch of inserts appears in reverse order.
                                 this.BindingSessions.Insert(0, itemModel);
                             }
-                            else if (itemModel.op == ResponseTypeSessionsOperation.Delete) // DELETE
+                            else if (itemModel.op == ResponseTypeSessionsOperation.REMOVE) // DELETE
                             {
                                 foreach (var item in this.BindingSessions)
                                 {

@@ -22,7 +22,7 @@ namespace GarraLin
 
 		/// <summary>
 		/// Both lists hold server-returned entries whose nm is already decoded from BASE64. Any
-		/// entry whose type is not FILE_PATTERN is listed here, including drive entries.
+		/// entry whose type is not PATTERN is listed here, including drive entries.
 		/// </summary>
 		public ObservableCollection<ResponseTypeSessionFile> BindingFilesDamaged { get; } = new ObservableCollection<ResponseTypeSessionFile>();
 
@@ -121,7 +121,7 @@ namespace GarraLin
 				ToolbarCommandAddFilesDamaged = new ToolbarCommand(this.MainPage, true, async () => {
 					try
 					{
-						await AddFilesToUpload(FileItemType.FILE_DAMAGED);
+						await AddFilesToUpload(FileItemType.FILE);
 					}
 					catch (Exception e)
 					{
@@ -133,7 +133,7 @@ namespace GarraLin
 				ToolbarCommandAddFilesPattern = new ToolbarCommand(this.MainPage, true, async () => {
 					try
 					{
-						await AddFilesToUpload(FileItemType.FILE_PATTERN);
+						await AddFilesToUpload(FileItemType.PATTERN);
 					}
 					catch (Exception e)
 					{
@@ -145,7 +145,7 @@ namespace GarraLin
 				ToolbarCommandAddDataCarrier = new ToolbarCommand(this.MainPage, true, async () => {
 					try
 					{
-						await AddFilesToUpload(FileItemType.FILE_DATACARRIER);
+						await AddFilesToUpload(FileItemType.DRIVE);
 					}
 					catch (Exception e)
 					{
@@ -355,7 +355,7 @@ namespace GarraLin
 					file.nm = file.nm.FromBase64();
 
 					// Add ti list
-					if (file.tp == FileItemType.FILE_PATTERN)
+					if (file.tp == FileItemType.PATTERN)
 					{
 						BindingFilesPattern.Add(file);
 					}
@@ -381,7 +381,7 @@ namespace GarraLin
 			{
 				foreach (ResponseTypeSessionFile file in files)
 				{
-					if (file.tp == FileItemType.FILE_PATTERN)
+					if (file.tp == FileItemType.PATTERN)
 					{
 						BindingFilesPattern.Remove(file);
 					}

@@ -14,7 +14,7 @@ namespace GarraLin
             // Requires Application.Current.MainPage to already be a MainPage; any other page
             // throws InvalidCastException.
             MainPage mainPage = (MainPage)Application.Current.MainPage;
-            Client client = mainPage.Client;
+            IClient client = mainPage.Client;
 
             if (client.COLOREDTitleBar) {
 				LabelHeader.TextColor = Color.White;

@@ -8,7 +8,8 @@ namespace VGRecoveryServer.Common
 		CUSTOMER_FULL = 0,
 		CUSTOMER_TRIAL = 1,
 		RESELLER_HOST = 2,
-		RESELLER_CLIENT = 3
+		RESELLER_CLIENT = 3,
+		DESKTOP = 4
 	}
 
 }

@@ -8,6 +8,7 @@ namespace VGRecoveryServer.Common
 	{
 		PATTERN,
 		FILE,
-		DRIVE
+		DRIVE,
+		EXTRACTED
 	}
 }

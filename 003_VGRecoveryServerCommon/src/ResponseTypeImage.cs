@@ -41,7 +41,7 @@ namespace VGRecoveryServer.Common
 		/// Checkouted Image
 		/// </summary>
 		public CheckoutState ch;
-		public int gr; //grammage
+		public int gr; //completeness in percent
 		/// <summary>
 		/// Arguments are assigned unchanged, so width, height and price are not checked for
 		/// negative values here.
