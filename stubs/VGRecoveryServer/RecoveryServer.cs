@@ -47,6 +47,10 @@ namespace VGRecoveryServer
 		public readonly Dictionary<string, Client> Clients = new Dictionary<string, Client>();
 		public readonly List<Session> Sessions = new List<Session>();
 		public readonly List<string> ClientLogs = new List<string>();
+		/// <summary>
+		/// The log, one line a call: command, client id or session, reply state.
+		/// </summary>
+		public readonly List<string> Requests = new List<string>();
 
 		private readonly HashSet<string> issuedSessionIds = new HashSet<string>();
 		private readonly Dictionary<string, Upload> tokens = new Dictionary<string, Upload>();
@@ -236,9 +240,11 @@ namespace VGRecoveryServer
 			return reply;
 		}
 
-		private static void Log(string command, string who, JObject reply)
+		private void Log(string command, string who, JObject reply)
 		{
-			Console.WriteLine(command + " " + (who ?? "-") + " " + reply["st"]);
+			string line = command + " " + (who ?? "-") + " " + reply["st"];
+			Requests.Add(line);
+			Console.WriteLine(line);
 		}
 
 		private static JObject Reply(ResponseState state)

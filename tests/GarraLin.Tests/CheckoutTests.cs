@@ -1,0 +1,136 @@
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Plugin.InAppBilling;
+using Plugin.InAppBilling.Abstractions;
+using VGRecoveryServer;
+using VGRecoveryServer.Common;
+using Xamarin.Essentials;
+using Xunit;
+using static GarraLin.Tests.RunningApp;
+
+namespace GarraLin.Tests
+{
+	public class CheckoutTests
+	{
+		/// <summary>
+		/// A recovered session on the server: one image a group.
+		/// </summary>
+		private static RecoveryServer.Session Recovered(string cid, int images)
+		{
+			return OnServer(() =>
+			{
+				RecoveryServer.Session session = new RecoveryServer.Session() { Guid = System.Guid.NewGuid().ToString(), ClientId = cid, State = EnumState.FINISHED, Actions = (int)ResponseTypeSessionActions.VIEW };
+				for (int i = 0; i < images; i++)
+				{
+					session.Images.Add(new RecoveryServer.Image() { Id = i + 1, Group = i, Width = 640, Height = 480, Bytes = JpegHeader(640, 480).Append((byte)i).ToArray() });
+				}
+				Server.Sessions.Add(session);
+				return session;
+			});
+		}
+
+		private static bool Logged(string cid, string text)
+		{
+			return OnServer(() => Server.ClientLogs.Any(l => l.StartsWith(cid) && l.Contains(text)));
+		}
+
+		[Fact]
+		public async Task Job09_ImagesPageSelectsPreviewsAndDownloads()
+		{
+			string cid = NewClient(ClientType.CUSTOMER_FULL, 0);
+			RecoveryServer.Session session = Recovered(cid, 2);
+			using RunningApp app = new RunningApp(cid);
+			PageSessions sessions = await app.SessionList(1);
+			await app.Tap(sessions, "ListViewSessions", 0);
+			PageImages page = await app.UntilPage<PageImages>();
+			await app.Until(() => page.BindingImages.Count == 2, "both groups");
+			ImageType image = page.BindingImages[0].Single();
+			Assert.Equal(("640x480", false, null), (image.Resolution, image.IsIncomplete, image.Completeness));
+			Assert.DoesNotContain(OnServer(() => Server.Requests.ToList()), l => l.StartsWith("MOB_GETGROUPINFO " + session.Guid) && !l.EndsWith(" OK"));
+
+			await app.Ui(() => page.CommandPreviewImage.Execute(image));
+			await app.Until(() => Browser.Opened.Any(u => u.AbsoluteUri.EndsWith("/VGRS/previews/" + session.Guid + "/1.jpg")), "the preview");
+
+			await app.Ui(() => page.ToolbarCommandDownloadImages.Command.Execute(null));
+			await app.Until(() => app.Alerted("select the images"), "the nothing-selected alert");
+
+			await app.Ui(() => page.CommandToggleCheckout.Execute(image));
+			await app.Until(() => image.Checkout == CheckoutState.CART && page.ToolbarCommandDownloadImages.Execute, "the image in the cart");
+			await app.Ui(() => page.ToolbarCommandResetSelection.Command.Execute(null));
+			await app.Until(() => image.Checkout == CheckoutState.NONE && !page.ToolbarCommandDownloadImages.Execute, "the selection reset");
+			await app.Ui(() => page.CommandToggleCheckout.Execute(image));
+			await app.Until(() => page.ToolbarCommandDownloadImages.Execute, "the image in the cart again");
+
+			// No credits: the purchase is offered, unpaid.
+			await app.Ui(() => page.ToolbarCommandDownloadImages.Command.Execute(null));
+			await app.Until(() => Logged(cid, "(Downloadmenu). Ergebnis: NOT PURCHASED"), "the purchase");
+
+			OnServer(() => Server.Clients[cid].Credits = 5);
+			await app.Ui(() => page.ToolbarCommandDownloadImages.Command.Execute(null));
+			await app.UntilPage<PageSessions>();
+			Assert.True(app.Alerted("Credits needed: 1"));
+			await app.Until(() => sessions.BindingSessions[0].Downloads.Count == 1, "the download button");
+			Assert.Equal((4, CheckoutState.BOUGHT, CheckoutState.NONE), OnServer(() => (Server.Clients[cid].Credits, session.Images[0].Checkout, session.Images[1].Checkout)));
+		}
+
+		[Fact]
+		public async Task Job10_PurchaseIsUnpaid_OffersTheOrderPageWithoutStore_AndAddsCreditsWhenVerified()
+		{
+			using RunningApp app = new RunningApp();
+			await app.UntilPage<PageUpload>();
+			await app.Ui(() => app.Main.PopAsync()).Unwrap();
+			PageSessions sessions = await app.SessionList(1);
+			string cid = Preferences.Get("cid", null);
+
+			await app.Ui(() => sessions.ToolbarCommandPurchase.Command.Execute(null));
+			await app.Until(() => Logged(cid, "(Mainmenu). Ergebnis: NOT PURCHASED"), "the unpaid purchase");
+			Assert.Equal(0, OnServer(() => Server.Clients[cid].Credits));
+
+			CrossInAppBilling.Reachable = false;
+			try
+			{
+				await app.Ui(() => sessions.ToolbarCommandPurchase.Command.Execute(null));
+				await app.Until(() => Browser.Opened.Any(u => u.Query.EndsWith("st=order&cl=" + cid)), "the order page");
+				Assert.True(app.Alerted("Open the order page in the browser?"));
+			}
+			finally { CrossInAppBilling.Reachable = true; }
+
+			// The test's own purchase, and the server told to accept its verification.
+			CrossInAppBilling.PutPurchase(new InAppBillingPurchase() { Id = "GPA." + cid, ProductId = RecoveryServer.CreditPack, PurchaseToken = "token-" + cid });
+			Server.AcceptIpn = true;
+			try
+			{
+				await app.Ui(() => sessions.ToolbarCommandPurchase.Command.Execute(null));
+				await app.Until(() => Logged(cid, "(Mainmenu). Ergebnis: PURCHASED"), "the verified purchase");
+			}
+			finally { Server.AcceptIpn = false; }
+			Assert.Equal(RecoveryServer.CreditPackCredits, OnServer(() => Server.Clients[cid].Credits));
+			Assert.True(Logged(cid, ": consuming finished"));
+			Assert.Empty(await CrossInAppBilling.Current.GetPurchasesAsync(ItemType.InAppPurchase, null));
+		}
+
+		[Fact]
+		public async Task Job11_DownloadButtonOpensTheLinkThatServesTheBoughtImages()
+		{
+			string cid = NewClient(ClientType.CUSTOMER_FULL, 0);
+			RecoveryServer.Session session = Recovered(cid, 2);
+			OnServer(() => { session.Orders = 1; session.Images[1].Checkout = CheckoutState.BOUGHT; return session.Images[1].CheckoutNumber = 1; });
+			using RunningApp app = new RunningApp(cid);
+			PageSessions sessions = await app.SessionList(1);
+			DownloadLink link = sessions.BindingSessions[0].Downloads.Single();
+			await app.Ui(() => sessions.CommandDownloadFile.Execute(link));
+			await app.Until(() => Browser.Opened.Any(u => u.AbsoluteUri == link.Link), "the browser");
+
+			using HttpClient http = new HttpClient();
+			using ZipArchive zip = new ZipArchive(new MemoryStream(await http.GetByteArrayAsync(link.Link)));
+			ZipArchiveEntry entry = Assert.Single(zip.Entries);
+			Assert.Equal("2.jpg", entry.Name);
+			using MemoryStream bytes = new MemoryStream();
+			entry.Open().CopyTo(bytes);
+			Assert.Equal(session.Images[1].Bytes, bytes.ToArray());
+		}
+	}
+}
