@@ -20,14 +20,13 @@ namespace GarraLin.Tests
 		/// </summary>
 		private static RecoveryServer.Session Recovered(string cid, int images)
 		{
+			RecoveryServer.Session session = AddServerSession(cid, EnumState.FINISHED, ResponseTypeSessionActions.VIEW);
 			return OnServer(() =>
 			{
-				RecoveryServer.Session session = new RecoveryServer.Session() { Guid = System.Guid.NewGuid().ToString(), ClientId = cid, State = EnumState.FINISHED, Actions = (int)ResponseTypeSessionActions.VIEW };
 				for (int i = 0; i < images; i++)
 				{
 					session.Images.Add(new RecoveryServer.Image() { Id = i + 1, Group = i, Width = 640, Height = 480, Bytes = JpegHeader(640, 480).Append((byte)i).ToArray() });
 				}
-				Server.Sessions.Add(session);
 				return session;
 			});
 		}
@@ -80,9 +79,7 @@ namespace GarraLin.Tests
 		public async Task Job10_PurchaseIsUnpaid_OffersTheOrderPageWithoutStore_AndAddsCreditsWhenVerified()
 		{
 			using RunningApp app = new RunningApp();
-			await app.UntilPage<PageUpload>();
-			await app.Ui(() => app.Main.PopAsync()).Unwrap();
-			PageSessions sessions = await app.SessionList(1);
+			PageSessions sessions = await app.BackToTheNewSession();
 			string cid = Preferences.Get("cid", null);
 
 			await app.Ui(() => sessions.ToolbarCommandPurchase.Command.Execute(null));

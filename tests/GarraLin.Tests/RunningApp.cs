@@ -113,6 +113,30 @@ namespace GarraLin.Tests
 		}
 
 		/// <summary>
+		/// From the upload page that an empty first list opens by itself back to the list, which
+		/// then shows that new session.
+		/// </summary>
+		public async Task<PageSessions> BackToTheNewSession()
+		{
+			await UntilPage<PageUpload>();
+			await Ui(() => Main.PopAsync()).Unwrap();
+			return await SessionList(1);
+		}
+
+		/// <summary>
+		/// A session of the client on the server, as its own data.
+		/// </summary>
+		public static RecoveryServer.Session AddServerSession(string cid, EnumState state, ResponseTypeSessionActions actions)
+		{
+			return OnServer(() =>
+			{
+				RecoveryServer.Session session = new RecoveryServer.Session() { Guid = Guid.NewGuid().ToString(), ClientId = cid, State = state, Actions = (int)actions };
+				Server.Sessions.Add(session);
+				return session;
+			});
+		}
+
+		/// <summary>
 		/// Taps a row of a ListView as the renderer does.
 		/// </summary>
 		public Task Tap(Xamarin.Forms.Page page, string listView, int row)

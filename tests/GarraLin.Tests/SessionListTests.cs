@@ -15,23 +15,11 @@ namespace GarraLin.Tests
 			return Server.Sessions.Single(s => s.Guid == guid);
 		}
 
-		private static RecoveryServer.Session AddServerSession(string cid, EnumState state, ResponseTypeSessionActions actions)
-		{
-			return OnServer(() =>
-			{
-				RecoveryServer.Session session = new RecoveryServer.Session() { Guid = System.Guid.NewGuid().ToString(), ClientId = cid, State = state, Actions = (int)actions };
-				Server.Sessions.Add(session);
-				return session;
-			});
-		}
-
 		[Fact]
 		public async Task Job03_TheListOpensANewSessionWhenEmptyAndFollowsTheServer()
 		{
 			using RunningApp app = new RunningApp();
-			await app.UntilPage<PageUpload>();
-			await app.Ui(() => app.Main.PopAsync()).Unwrap();
-			PageSessions sessions = await app.SessionList(1);
+			PageSessions sessions = await app.BackToTheNewSession();
 			SessionType row = sessions.BindingSessions[0];
 			Assert.Equal(("New", "Add files and tap Repair"), (row.StateText, row.StateSubText));
 			Assert.Equal(EnumState.INIT, row.SessionImage);
@@ -51,9 +39,7 @@ namespace GarraLin.Tests
 		public async Task Job04_NewOpensTheUploadPageOfANewSession()
 		{
 			using RunningApp app = new RunningApp();
-			await app.UntilPage<PageUpload>();
-			await app.Ui(() => app.Main.PopAsync()).Unwrap();
-			PageSessions sessions = await app.SessionList(1);
+			PageSessions sessions = await app.BackToTheNewSession();
 			await app.Ui(() => sessions.ToolbarCommandNewSession.Command.Execute(null));
 			await app.UntilPage<PageUpload>();
 			string cid = Preferences.Get("cid", null);
@@ -101,9 +87,7 @@ namespace GarraLin.Tests
 		public async Task Job08_DeleteAfterTheConfirmation()
 		{
 			using RunningApp app = new RunningApp();
-			await app.UntilPage<PageUpload>();
-			await app.Ui(() => app.Main.PopAsync()).Unwrap();
-			PageSessions sessions = await app.SessionList(1);
+			PageSessions sessions = await app.BackToTheNewSession();
 			SessionType row = sessions.BindingSessions[0];
 			await app.Ui(() => sessions.CommandDeleteSession.Execute(row));
 			await app.SessionList(0);
