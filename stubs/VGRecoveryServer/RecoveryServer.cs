@@ -376,13 +376,13 @@ namespace VGRecoveryServer
 					Image image = session.Images.First(i => i.Id == (int)parameter["i"]);
 					if (image.Checkout != CheckoutState.BOUGHT) image.Checkout = image.Checkout == CheckoutState.CART ? CheckoutState.NONE : CheckoutState.CART;
 					reply["checkout"] = (int)image.Checkout;
-					reply["active"] = session.Images.Any(i => i.Checkout == CheckoutState.CART) ? 1 : 0;
+					reply["active"] = Cart(session).Any() ? 1 : 0;
 					return reply;
 				case "MOB_RESETCHECKOUT":
-					foreach (Image i in session.Images.Where(i => i.Checkout == CheckoutState.CART)) i.Checkout = CheckoutState.NONE;
+					foreach (Image i in Cart(session)) i.Checkout = CheckoutState.NONE;
 					return reply;
 				case "MOB_GETCHECKOUT":
-					List<Image> cart = session.Images.Where(i => i.Checkout == CheckoutState.CART).ToList();
+					List<Image> cart = Cart(session);
 					reply["images"] = cart.Count;
 					reply["needed"] = cart.Count * ImagePrice;
 					reply["available"] = Clients[session.ClientId].Credits;
@@ -390,7 +390,7 @@ namespace VGRecoveryServer
 					return reply;
 				case "MOB_DOCHECKOUT":
 					Client buyer = Clients[session.ClientId];
-					cart = session.Images.Where(i => i.Checkout == CheckoutState.CART).ToList();
+					cart = Cart(session);
 					if (cart.Count == 0 || buyer.Credits < cart.Count * ImagePrice) return Reply(ResponseState.NOK);
 					buyer.Credits -= cart.Count * ImagePrice;
 					session.Orders++;
@@ -402,6 +402,11 @@ namespace VGRecoveryServer
 					return reply;
 			}
 			return Reply(ResponseState.ERROR);
+		}
+
+		private static List<Image> Cart(Session session)
+		{
+			return session.Images.Where(i => i.Checkout == CheckoutState.CART).ToList();
 		}
 
 		/// <summary>

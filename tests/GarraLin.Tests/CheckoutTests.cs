@@ -31,11 +31,6 @@ namespace GarraLin.Tests
 			});
 		}
 
-		private static bool Logged(string cid, string text)
-		{
-			return OnServer(() => Server.ClientLogs.Any(l => l.StartsWith(cid) && l.Contains(text)));
-		}
-
 		[Fact]
 		public async Task Job09_ImagesPageSelectsPreviewsAndDownloads()
 		{

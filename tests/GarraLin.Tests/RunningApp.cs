@@ -65,6 +65,14 @@ namespace GarraLin.Tests
 			}
 		}
 
+		/// <summary>
+		/// Whether the client sent a log line holding the text.
+		/// </summary>
+		public static bool Logged(string cid, string text)
+		{
+			return OnServer(() => Server.ClientLogs.Any(l => l.StartsWith(cid) && l.Contains(text)));
+		}
+
 		public static T OnServer<T>(Func<T> read)
 		{
 			lock (Server) return read();

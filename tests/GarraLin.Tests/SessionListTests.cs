@@ -10,11 +10,6 @@ namespace GarraLin.Tests
 {
 	public class SessionListTests
 	{
-		private static RecoveryServer.Session ServerSession(string guid)
-		{
-			return Server.Sessions.Single(s => s.Guid == guid);
-		}
-
 		[Fact]
 		public async Task Job03_TheListOpensANewSessionWhenEmptyAndFollowsTheServer()
 		{
@@ -26,7 +21,7 @@ namespace GarraLin.Tests
 			Assert.False(row.ProgressVisible);
 			Assert.False(row.DownloadsVisible);
 
-			OnServer(() => { RecoveryServer.Session s = ServerSession(row.gd); s.State = EnumState.LOAD; s.Progress = 2500; s.Orders = 1; return s; });
+			OnServer(() => { RecoveryServer.Session s = Server.Sessions.Single(x => x.Guid == row.gd); s.State = EnumState.LOAD; s.Progress = 2500; s.Orders = 1; return s; });
 			await app.Until(() => row.st == EnumState.LOAD, "the next 15 s refresh", 20);
 			Assert.Equal("Uploading", row.StateText);
 			Assert.True(row.ProgressVisible);
@@ -73,7 +68,7 @@ namespace GarraLin.Tests
 			await app.Ui(() => app.Main.OnSessionListHasChanged());
 			await app.Until(() => sessions.BindingSessions[row].AllowPurchase, "purchase allowed");
 			await app.Tap(sessions, "ListViewSessions", row);
-			await app.Until(() => OnServer(() => Server.ClientLogs.Any(l => l.StartsWith(cid) && l.Contains("OpenPurchase aufgerufen (BlockedSession)"))), "the purchase");
+			await app.Until(() => Logged(cid, "OpenPurchase aufgerufen (BlockedSession)"), "the purchase");
 
 			OnServer(() => session.Actions = (int)(ResponseTypeSessionActions.VIEW | ResponseTypeSessionActions.DELETE));
 			await app.Ui(() => app.Main.OnSessionListHasChanged());
