@@ -17,9 +17,7 @@ namespace Android.Runtime
 {
 	public enum JniHandleOwnership
 	{
-		DoNotTransfer,
-		TransferLocalRef,
-		TransferGlobalRef
+		DoNotTransfer
 	}
 
 	[AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
@@ -57,7 +55,6 @@ namespace Android.Content.PM
 
 	public enum Permission
 	{
-		Denied = -1,
 		Granted = 0
 	}
 }
@@ -66,8 +63,6 @@ namespace Android.App
 {
 	public enum Result
 	{
-		Canceled = 0,
-		Ok = -1
 	}
 
 	[AttributeUsage(AttributeTargets.Class)]

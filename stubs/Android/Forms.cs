@@ -50,6 +50,51 @@ namespace Xamarin.Forms
 			}
 		}
 
+		/// <summary>
+		/// The app's own store: a folder of this machine (UriImageSource caches its images there).
+		/// </summary>
+		private class IsolatedStorageFile : IIsolatedStorageFile
+		{
+			private readonly string root;
+
+			public IsolatedStorageFile(string root)
+			{
+				this.root = root;
+				Directory.CreateDirectory(root);
+			}
+
+			public Task CreateDirectoryAsync(string path)
+			{
+				Directory.CreateDirectory(Path.Combine(root, path));
+				return Task.CompletedTask;
+			}
+
+			public Task<bool> GetDirectoryExistsAsync(string path)
+			{
+				return Task.FromResult(Directory.Exists(Path.Combine(root, path)));
+			}
+
+			public Task<bool> GetFileExistsAsync(string path)
+			{
+				return Task.FromResult(File.Exists(Path.Combine(root, path)));
+			}
+
+			public Task<DateTimeOffset> GetLastWriteTimeAsync(string path)
+			{
+				return Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Path.Combine(root, path))));
+			}
+
+			public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access)
+			{
+				return OpenFileAsync(path, mode, access, FileShare.Read);
+			}
+
+			public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+			{
+				return Task.FromResult<Stream>(new FileStream(Path.Combine(root, path), mode, access, share));
+			}
+		}
+
 		private class PlatformServices : IPlatformServices
 		{
 			private readonly global::Android.App.DeviceLoop loop;
@@ -114,7 +159,7 @@ namespace Xamarin.Forms
 
 			public IIsolatedStorageFile GetUserStoreForApplication()
 			{
-				throw new NotSupportedException();
+				return new IsolatedStorageFile(Path.Combine(Path.GetTempPath(), "garralin-store"));
 			}
 
 			public void OpenUriAction(Uri uri)

@@ -63,8 +63,7 @@ namespace Plugin.InAppBilling.Abstractions
 {
 	public enum ItemType
 	{
-		InAppPurchase,
-		Subscription
+		InAppPurchase
 	}
 
 	public enum ConsumptionState

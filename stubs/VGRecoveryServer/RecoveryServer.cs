@@ -101,6 +101,10 @@ namespace VGRecoveryServer
 			public int Height;
 			public CheckoutState Checkout;
 			public int CheckoutNumber;
+			/// <summary>
+			/// Percent of its bytes that lie outside the file's all-zero chunks.
+			/// </summary>
+			public int Completeness = 100;
 			public byte[] Bytes;
 		}
 
@@ -128,11 +132,6 @@ namespace VGRecoveryServer
 			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
 			listener.Start();
 			Task.Run(Serve);
-		}
-
-		public void Stop()
-		{
-			listener.Close();
 		}
 
 		private async Task Serve()
@@ -370,7 +369,7 @@ namespace VGRecoveryServer
 				case "MOB_GETGROUPINFO":
 					List<Image> group = session.Images.Where(i => i.Group == (int)parameter["group"]).ToList();
 					if (group.Count == 0) return Reply(ResponseState.NOK);
-					reply["images"] = JArray.FromObject(group.Select(i => new ResponseTypeImage(i.Id, i.Width, i.Height, i.Width, i.Height, 0, ImagePrice, i.Checkout, 100)));
+					reply["images"] = JArray.FromObject(group.Select(i => new ResponseTypeImage(i.Id, i.Width, i.Height, i.Width, i.Height, 0, ImagePrice, i.Checkout, i.Completeness)));
 					return reply;
 				case "MOB_TOGGLECHECKOUT":
 					Image image = session.Images.First(i => i.Id == (int)parameter["i"]);
@@ -387,6 +386,7 @@ namespace VGRecoveryServer
 					reply["needed"] = cart.Count * ImagePrice;
 					reply["available"] = Clients[session.ClientId].Credits;
 					reply["orderid"] = NewOrder();
+					reply["playstore"] = CreditPack;
 					return reply;
 				case "MOB_DOCHECKOUT":
 					Client buyer = Clients[session.ClientId];
@@ -410,11 +410,11 @@ namespace VGRecoveryServer
 		}
 
 		/// <summary>
-		/// "A2.0" -> 2.0: the letter names the platform, the number the version.
+		/// "A2.0" -> 2.0: the letter names the platform (A: Android), the number the version.
 		/// </summary>
 		private static Version VersionNumber(string version)
 		{
-			return Version.Parse(version.TrimStart('A', 'I', 'W', 'D'));
+			return Version.Parse(version.TrimStart('A'));
 		}
 
 		/// <summary>
@@ -482,7 +482,7 @@ namespace VGRecoveryServer
 		/// <summary>
 		/// Plain stand-in for the recovery: a pattern must start with FF D8; each damaged file with an
 		/// FF D8 marker gives one image (one group each), the bytes from that marker on, sized by its
-		/// SOF0/SOF2 marker.
+		/// SOF0/SOF2 marker, complete but for the bytes that lie in all-zero chunks.
 		/// </summary>
 		private void Recover(Session session)
 		{
@@ -507,6 +507,14 @@ namespace VGRecoveryServer
 						break;
 					}
 				}
+				// Its bytes in the file's all-zero chunks (the app sends those as a length only) are missing.
+				int zero = 0;
+				for (int offset = 0; offset < file.Data.Length; offset += ChunkSize)
+				{
+					ArraySegment<byte> chunk = new ArraySegment<byte>(file.Data, offset, Math.Min(ChunkSize, file.Data.Length - offset));
+					if (offset > start && chunk.All(b => b == 0)) zero += chunk.Count;
+				}
+				image.Completeness = (image.Bytes.Length - zero) * 100 / image.Bytes.Length;
 				session.Images.Add(image);
 				names.Add(file.Name.FromBase64());
 			}

@@ -8,6 +8,7 @@ using Plugin.InAppBilling.Abstractions;
 using VGRecoveryServer;
 using VGRecoveryServer.Common;
 using Xamarin.Essentials;
+using Xamarin.Forms;
 using Xunit;
 using static GarraLin.Tests.RunningApp;
 
@@ -42,25 +43,37 @@ namespace GarraLin.Tests
 			PageImages page = await app.UntilPage<PageImages>();
 			await app.Until(() => page.BindingImages.Count == 2, "both groups");
 			ImageType image = page.BindingImages[0].Single();
-			Assert.Equal(("640x480", false, null), (image.Resolution, image.IsIncomplete, image.Completeness));
+			Assert.Equal((false, null), (image.IsIncomplete, image.Completeness));
 			Assert.DoesNotContain(OnServer(() => Server.Requests.ToList()), l => l.StartsWith("MOB_GETGROUPINFO " + session.Guid) && !l.EndsWith(" OK"));
 
-			await app.Ui(() => page.CommandPreviewImage.Execute(image));
+			// The item as shown: its thumbnail comes from the server, through the app's store.
+			Grid item = await app.ItemView(page, image);
+			ImageButton thumb = (ImageButton)item.Children[0], checkout = (ImageButton)item.Children[2];
+			Assert.Equal("640x480", ((Label)((StackLayout)item.Children[1]).Children[0]).Text);
+			using (Stream stream = await ((UriImageSource)thumb.Source).GetStreamAsync())
+			using (MemoryStream bytes = new MemoryStream())
+			{
+				stream.CopyTo(bytes);
+				Assert.Equal(session.Images[0].Bytes, bytes.ToArray());
+			}
+
+			await app.Ui(() => thumb.Command.Execute(thumb.CommandParameter));
 			await app.Until(() => Browser.Opened.Any(u => u.AbsoluteUri.EndsWith("/VGRS/previews/" + session.Guid + "/1.jpg")), "the preview");
 
 			await app.Ui(() => page.ToolbarCommandDownloadImages.Command.Execute(null));
 			await app.Until(() => app.Alerted("select the images"), "the nothing-selected alert");
 
-			await app.Ui(() => page.CommandToggleCheckout.Execute(image));
+			await app.Ui(() => checkout.Command.Execute(checkout.CommandParameter));
 			await app.Until(() => image.Checkout == CheckoutState.CART && page.ToolbarCommandDownloadImages.Execute, "the image in the cart");
 			await app.Ui(() => page.ToolbarCommandResetSelection.Command.Execute(null));
 			await app.Until(() => image.Checkout == CheckoutState.NONE && !page.ToolbarCommandDownloadImages.Execute, "the selection reset");
-			await app.Ui(() => page.CommandToggleCheckout.Execute(image));
+			await app.Ui(() => checkout.Command.Execute(checkout.CommandParameter));
 			await app.Until(() => page.ToolbarCommandDownloadImages.Execute, "the image in the cart again");
 
-			// No credits: the purchase is offered, unpaid.
+			// No credits: the store is asked for the product that the checkout names, and sells nothing.
 			await app.Ui(() => page.ToolbarCommandDownloadImages.Command.Execute(null));
-			await app.Until(() => Logged(cid, "(Downloadmenu). Ergebnis: NOT PURCHASED"), "the purchase");
+			await app.Until(() => Logged(cid, "(Downloadmenu). Ergebnis: NOT PURCHASED: Android OpenPurchase: PurchaseAsync() - purchase == null"), "the purchase");
+			Assert.Null(Preferences.Get("error", null));
 
 			OnServer(() => Server.Clients[cid].Credits = 5);
 			await app.Ui(() => page.ToolbarCommandDownloadImages.Command.Execute(null));

@@ -92,9 +92,10 @@ namespace GarraLin.Tests
 		}
 
 		/// <summary>
-		/// Waits until the condition, read on the main thread, holds; fails after the timeout.
+		/// Waits until the condition, read on the main thread, holds; fails after the timeout, which
+		/// covers the session list's 15 s refresh cycle.
 		/// </summary>
-		public async Task Until(Func<bool> condition, string what, int seconds = 10)
+		public async Task Until(Func<bool> condition, string what, int seconds = 20)
 		{
 			DateTime end = DateTime.UtcNow.AddSeconds(seconds);
 			while (!await Device.Run(condition))
@@ -104,9 +105,9 @@ namespace GarraLin.Tests
 			}
 		}
 
-		public async Task<T> UntilPage<T>(int seconds = 10) where T : Xamarin.Forms.Page
+		public async Task<T> UntilPage<T>() where T : Xamarin.Forms.Page
 		{
-			await Until(() => Main.CurrentPage is T, "page " + typeof(T).Name, seconds);
+			await Until(() => Main.CurrentPage is T, "page " + typeof(T).Name);
 			return await Ui(() => (T)Main.CurrentPage);
 		}
 
@@ -141,6 +142,21 @@ namespace GarraLin.Tests
 				RecoveryServer.Session session = new RecoveryServer.Session() { Guid = Guid.NewGuid().ToString(), ClientId = cid, State = state, Actions = (int)actions };
 				Server.Sessions.Add(session);
 				return session;
+			});
+		}
+
+		/// <summary>
+		/// An item of the images page as the renderer shows it: its template's view, given the image.
+		/// </summary>
+		public Task<Xamarin.Forms.Grid> ItemView(PageImages page, ImageType image)
+		{
+			return Ui(() =>
+			{
+				Xamarin.Forms.CollectionView images = (Xamarin.Forms.CollectionView)page.Content;
+				Xamarin.Forms.Frame view = (Xamarin.Forms.Frame)images.ItemTemplate.CreateContent();
+				images.AddLogicalChild(view);
+				view.BindingContext = image;
+				return (Xamarin.Forms.Grid)view.Content;
 			});
 		}
 

@@ -22,7 +22,7 @@ namespace GarraLin.Tests
 			Assert.False(row.DownloadsVisible);
 
 			OnServer(() => { RecoveryServer.Session s = Server.Sessions.Single(x => x.Guid == row.gd); s.State = EnumState.LOAD; s.Progress = 2500; s.Orders = 1; return s; });
-			await app.Until(() => row.st == EnumState.LOAD, "the next 15 s refresh", 20);
+			await app.Until(() => row.st == EnumState.LOAD, "the next 15 s refresh");
 			Assert.Equal("Uploading", row.StateText);
 			Assert.True(row.ProgressVisible);
 			Assert.Equal(0.25, row.ProgressValue);
@@ -56,7 +56,7 @@ namespace GarraLin.Tests
 			await app.Ui(() => app.Main.PopAsync()).Unwrap();
 
 			OnServer(() => session.Actions = (int)(ResponseTypeSessionActions.CLONE | ResponseTypeSessionActions.DELETE));
-			await app.Until(() => sessions.BindingSessions[0].AllowClone, "clone allowed", 20);
+			await app.Until(() => sessions.BindingSessions[0].AllowClone, "clone allowed");
 			await app.Tap(sessions, "ListViewSessions", 0);
 			await app.UntilPage<PageUpload>();
 			Assert.Equal(2, OnServer(() => Server.Sessions.Count(s => s.ClientId == cid)));

@@ -104,8 +104,8 @@ namespace GarraLin.Tests
 			await Repair(app, upload);
 			File.Delete(gone);
 
-			await app.Until(() => app.Alerted("not found on this device: " + gone), "the missing-file alert", 20);
-			await app.Until(() => sessions.BindingSessions.Count == 1 && sessions.BindingSessions[0].st == EnumState.FINISHED, "the recovered session", 20);
+			await app.Until(() => app.Alerted("not found on this device: " + gone), "the missing-file alert");
+			await app.Until(() => sessions.BindingSessions.Count == 1 && sessions.BindingSessions[0].st == EnumState.FINISHED, "the recovered session");
 			SessionType row = sessions.BindingSessions[0];
 			Assert.Equal(good, row.gd);
 			Assert.Equal("damaged.bin", row.nf);
@@ -114,6 +114,14 @@ namespace GarraLin.Tests
 			Assert.Equal(damaged, OnServer(() => session.Files.Single(f => f.Type == FileItemType.FILE).Data));
 			Assert.Equal((800, 600), OnServer(() => (session.Images[0].Width, session.Images[0].Height)));
 			Assert.Contains("MOB_LEAVE_UPLOADTOKEN " + good + " OK", OnServer(() => Server.Requests.ToList()));
+
+			// A third of the image lies in the all-zero chunk, and the images page says so.
+			await app.Tap(sessions, "ListViewSessions", 0);
+			PageImages images = await app.UntilPage<PageImages>();
+			await app.Until(() => images.BindingImages.Count == 1, "the recovered image");
+			Xamarin.Forms.Grid item = await app.ItemView(images, images.BindingImages[0].Single());
+			Xamarin.Forms.Label completeness = (Xamarin.Forms.Label)((Xamarin.Forms.StackLayout)item.Children[1]).Children[1];
+			Assert.Equal((true, "66%"), (completeness.IsVisible, completeness.Text));
 		}
 
 		[Fact]
