@@ -287,11 +287,9 @@ namespace GarraLin
                 readyToWork = true;
 
                 // The first client id load is awaited before the loops start, so the upload loop's
-                // first pass already sees the stored id.
-                await Task.Run(async () =>
-                {
-                    await LoadClientID();
-                });
+                // first pass already sees the stored id. It runs on the UI context, as it sets the
+                // header and may navigate.
+                await LoadClientID();
 
                 // Both loops run forever and are started without awaiting them, so this method
                 // returns while they keep running. Each loop stops for good on its first unhandled
@@ -312,22 +310,21 @@ namespace GarraLin
                 while (true)
                 {
 
-                    await Task.Run(async () =>
+                    string error = Error;
+                    // The sent error text is removed only after it was sent successfully. Errors
+                    // appended through the Error setter while it was sent stay for the next pass.
+                    if (!string.IsNullOrWhiteSpace(error) && await SendError(error))
                     {
-                        string error = Error;
-                        // The stored error text is removed only after it was sent successfully.
-                        // Errors raised while sending it are appended back through the Error
-                        // setter.
-                        if (!string.IsNullOrWhiteSpace(error) && await SendError(error)) { Xamarin.Essentials.Preferences.Remove("error"); }
-                    });
+                        string rest = Error.Substring(error.Length);
+                        if (rest.Length == 0) { Xamarin.Essentials.Preferences.Remove("error"); }
+                        else { Xamarin.Essentials.Preferences.Set("error", rest.Substring(" + ".Length)); }
+                    }
 
 
                     await Task.Delay(30000);
 
-                    await Task.Run(async () =>
-                    {
-                        await LoadClientID();
-                    });
+                    // On the UI context, as it sets the header and may alert or navigate.
+                    await LoadClientID();
 
                 }
             }
@@ -359,10 +356,9 @@ namespace GarraLin
             {
                 try
                 {
-                    await DoRequest("MOB_STORE_CLIENT_LOG", ClientID, null, new JObject() { 
+                    return (await DoRequest("MOB_STORE_CLIENT_LOG", ClientID, null, new JObject() { 
                     { "type", "error" }, {
-                        "msg", (Client == null ? "Client==null" : Client.VERSION + "." + Client.REVISION) + " - " + OS + " - " + error } }, null);
-                    return true;
+                        "msg", (Client == null ? "Client==null" : Client.VERSION + "." + Client.REVISION) + " - " + OS + " - " + error } }, null)).Success;
                 }
                 catch (Exception e)
                 {
@@ -807,7 +803,7 @@ namespace GarraLin
                 try
                 {
                     string oldValue = Preferences.Get("error", null);
-                    // Errors add up as "old + new" until SendError succeeds and the key is
+                    // Errors add up as "old + new" until SendError succeeds and the sent text is
                     // removed, so the text grows for as long as sending keeps failing.
                     Preferences.Set("error", (oldValue != null ? oldValue + " + " : "") + value);
                 }

@@ -8,6 +8,7 @@ using Xamarin.Forms.Xaml;
 using VGRecoveryServer.Common;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
+using System.Threading;
 using Xamarin.Essentials;
 
 namespace GarraLin
@@ -20,6 +21,9 @@ namespace GarraLin
         public ObservableCollection<SessionType> BindingSessions { get; } = new ObservableCollection<SessionType>();
 
         private bool sessionListInitiated = false;
+
+        // One refresh at a time: a second one waits and then sends the list the first has updated.
+        private readonly SemaphoreSlim sessionListLock = new SemaphoreSlim(1, 1);
 
         public PageSessions(MainPage mainPage)
         {
@@ -170,6 +174,7 @@ namespace GarraLin
         /// </summary>
         async Task UpdateSessionList()
         {
+            await sessionListLock.WaitAsync();
             try
             {
                 if (this.BindingSessions != null)
@@ -332,6 +337,7 @@ namespace GarraLin
 
                 this.BindingSessions.Clear();
             }
+            finally { sessionListLock.Release(); }
         }
 
         private async void ListViewSessions_ItemTapped(object sender, ItemTappedEventArgs e)

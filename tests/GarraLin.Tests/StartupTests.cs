@@ -37,6 +37,12 @@ namespace GarraLin.Tests
 			using (RunningApp app = new RunningApp(full))
 			{
 				await app.Until(() => app.Main.Header == "Client ID: " + full && app.Main.HeaderSub == "[7]", "the full client's title");
+				// The 30 s reload shows new credits, changing the title on the main thread.
+				bool? onMainThread = null;
+				app.Main.PropertyChanged += (sender, e) => { if (e.PropertyName == "HeaderSub") onMainThread = app.Device.IsMainThread; };
+				OnServer(() => Server.Clients[full].Credits = 8);
+				await app.Until(() => onMainThread.HasValue, "the reloaded title", 40);
+				Assert.Equal(("[8]", true), (app.Main.HeaderSub, onMainThread));
 			}
 			using (RunningApp app = new RunningApp("UNKNOWN0000000"))
 			{
@@ -60,6 +66,7 @@ namespace GarraLin.Tests
 				ServerResponse response = await app.Ui(() => app.Main.DoRequest("MOB_GETCHECKOUTDEFAULT")).Unwrap();
 				Assert.Equal(ResponseState.NOT_CONNECTED, response.State);
 				Assert.Equal(before, OnServer(() => Server.Requests.Count));
+				Assert.False(await app.Ui(() => app.Main.SendError("kept until sent")).Unwrap());
 			}
 			finally { Server.Maintenance = false; }
 
