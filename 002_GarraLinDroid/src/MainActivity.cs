@@ -193,12 +193,13 @@ namespace GarraLin.Droid
     }
     public async Task<byte[]> UploadFile(string guid, string fileCode, long cursor, int chunkSize)
     {
+      Java.IO.FileInputStream reader = null;
       try
       {
         if (!filePermissionsGranted()) { return null; }
         Java.IO.File file = new Java.IO.File(fileCode);
         if (!file.Exists()) { Main.LocalFileWasNotFound(fileCode, guid); return null; }
-        Java.IO.FileInputStream reader = new FileInputStream(file);
+        reader = new FileInputStream(file);
         // Reading starts at byte offset cursor.
         reader.Channel.Position(cursor);
         byte[] ret = new byte[chunkSize];
@@ -219,6 +220,11 @@ namespace GarraLin.Droid
       {
         errorOccured(ex);
         return null;
+      }
+      finally
+      {
+        // Each chunk opens the file anew, so the stream is closed on every path.
+        reader?.Close();
       }
     }
     /// <summary>

@@ -42,6 +42,11 @@ namespace Java.IO
 			}
 			return count == 0 && buffer.Length > 0 ? -1 : count;
 		}
+
+		public void Close()
+		{
+			stream.Dispose();
+		}
 	}
 
 	public class FileChannel

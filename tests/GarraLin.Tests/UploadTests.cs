@@ -141,6 +141,7 @@ namespace GarraLin.Tests
 			Assert.Equal(new byte[] { 4, 5, 6, 7 }, await app.Activity.UploadFile("g", path, 4, 4));
 			Assert.Equal(new byte[] { 8, 9 }, await app.Activity.UploadFile("g", path, 8, 4));
 			Assert.Null(await app.Activity.UploadFile("g", path, 10, 4));
+			using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.None)) { }
 
 			Assert.Null(await app.Activity.UploadFile("g1", path + ".gone", 0, 4));
 			await app.Until(() => app.Alerted("not found on this device: " + path + ".gone"), "the missing-file alert");
