@@ -64,10 +64,10 @@ namespace GarraLin.Droid
       CrossCurrentActivity.Current.Init(this, savedInstanceState);
       Xamarin.Essentials.Platform.Init(this, savedInstanceState);
       global::Xamarin.Forms.Forms.Init(this, savedInstanceState);
-      App t = new App(this);
+      App app = new App(this);
       // App must set a MainPage as its MainPage, otherwise this cast throws.
-      Main = (MainPage)t.MainPage;
-      LoadApplication(t);
+      Main = (MainPage)app.MainPage;
+      LoadApplication(app);
 
       Main.StartBackgroundDeamon();
     }
@@ -77,7 +77,7 @@ namespace GarraLin.Droid
     {
       try
       {
-        if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.ReadExternalStorage) != (int)Permission.Granted)
+        if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.ReadExternalStorage) != Permission.Granted)
         {
           ActivityCompat.RequestPermissions(this, new String[] { Manifest.Permission.ReadExternalStorage }, 0);
           return false;
@@ -102,8 +102,6 @@ namespace GarraLin.Droid
     {
       try
       {
-        var context = Xamarin.Essentials.Platform.AppContext;
-        var activity = Xamarin.Essentials.Platform.CurrentActivity;
         var connected = false;
         try { connected = await CrossInAppBilling.Current.ConnectAsync(ItemType.InAppPurchase); } catch (Exception ex) { return (false, true, "Android OpenPurchase: ConnectAsync() - Exp: " + ex.Message); }
         if (!connected) { return (false, true, "Android OpenPurchase: ConnectAsync() - connected == false"); }
@@ -135,8 +133,6 @@ namespace GarraLin.Droid
     {
       try
       {
-        var context = Xamarin.Essentials.Platform.AppContext;
-        var activity = Xamarin.Essentials.Platform.CurrentActivity;
         var connected = await CrossInAppBilling.Current.ConnectAsync(ItemType.InAppPurchase);
         if (!connected) { return new List<string>(); }
         // Purchases are listed through IPNSender, so each one is checked by the server.

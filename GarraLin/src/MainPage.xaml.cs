@@ -389,15 +389,13 @@ namespace GarraLin
                 // SYNCING.
                 cloudStateIncrease();
 
-                HttpClient webClient;
-
                 int retries = 0;
                 do
                 {
 
                     // Each attempt makes and disposes its own HttpClient, so no connection state
                     // carries from one try to the next.
-                    using (webClient = new HttpClient())
+                    using (HttpClient webClient = new HttpClient())
                     {
                         string result;
 
@@ -439,8 +437,9 @@ namespace GarraLin
                                 }
                             }
 
-                            string finalURL = url + (includeSession && sessionID != null ? "(S(" + sessionID + "))/" : "") + target + command;
-                            result = await (await webClient.PostAsync(finalURL, new ByteArrayContent(body))).Content.ReadAsStringAsync();
+                            result = await (await webClient.PostAsync(
+                                   url + (includeSession && sessionID != null ? "(S(" + sessionID + "))/" : "") + target + command,
+                                   new ByteArrayContent(body))).Content.ReadAsStringAsync();
 
                         }
 
@@ -451,8 +450,7 @@ namespace GarraLin
                             result = new JObject() { { "st", ResponseState.SERVER_UNKOWN_RESULT.ToString() } }.ToString();
                         }
 
-                        JObject obj = JObject.Parse(result);
-                        ServerResponse ret = new ServerResponse(obj);
+                        ServerResponse ret = new ServerResponse(JObject.Parse(result));
 
 
                         if (ret.State == ResponseState.SERVER_ERROR)
@@ -630,7 +628,7 @@ namespace GarraLin
                                 int chunkCount = int.Parse(result.Property("ct"));
                                 mode = 0;
 
-                                if (fileType != 2)
+                                if (fileType != (int)FileItemType.DRIVE)
                                 {
                                     // A null from the client ends this session's loop. The token
                                     // is still handed back below.

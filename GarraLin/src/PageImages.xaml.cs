@@ -215,8 +215,7 @@ namespace GarraLin
                 checkoutActive |= image.ch == CheckoutState.CART; // in progress condition
                 // Bit 0 of md sets the fourth constructor argument. Resolution is shown as width x
                 // height, for example 1920x1080.
-                var item = new ImageType(this, groupIndex, image.id, image.ch, (image.md & 1) > 0, image.gr, image.wd.ToString() + "x" + image.ht.ToString(), image.hth);
-                group.Add(item);
+                group.Add(new ImageType(this, groupIndex, image.id, image.ch, (image.md & 1) > 0, image.gr, image.wd.ToString() + "x" + image.ht.ToString(), image.hth));
               }
               this.BindingImages.Add(group);
             }

@@ -105,9 +105,9 @@ namespace Android.Support.V4.Content
 		/// <summary>
 		/// The stand-in device has granted every permission.
 		/// </summary>
-		public static int CheckSelfPermission(Android.Content.Context context, string permission)
+		public static Android.Content.PM.Permission CheckSelfPermission(Android.Content.Context context, string permission)
 		{
-			return (int)Android.Content.PM.Permission.Granted;
+			return Android.Content.PM.Permission.Granted;
 		}
 	}
 }
