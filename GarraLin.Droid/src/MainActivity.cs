@@ -102,6 +102,8 @@ namespace GarraLin.Droid
     {
       try
       {
+        var context = Xamarin.Essentials.Platform.AppContext;
+        var activity = Xamarin.Essentials.Platform.CurrentActivity;
         var connected = false;
         try { connected = await CrossInAppBilling.Current.ConnectAsync(ItemType.InAppPurchase); } catch (Exception ex) { return (false, true, "Android OpenPurchase: ConnectAsync() - Exp: " + ex.Message); }
         if (!connected) { return (false, true, "Android OpenPurchase: ConnectAsync() - connected == false"); }
@@ -133,6 +135,8 @@ namespace GarraLin.Droid
     {
       try
       {
+        var context = Xamarin.Essentials.Platform.AppContext;
+        var activity = Xamarin.Essentials.Platform.CurrentActivity;
         var connected = await CrossInAppBilling.Current.ConnectAsync(ItemType.InAppPurchase);
         if (!connected) { return new List<string>(); }
         // Purchases are listed through IPNSender, so each one is checked by the server.

@@ -128,8 +128,14 @@ namespace Xamarin.Essentials
 
 	public static class Platform
 	{
+		public static global::Android.Content.Context AppContext { get; private set; }
+
+		public static global::Android.App.Activity CurrentActivity { get; private set; }
+
 		public static void Init(global::Android.App.Activity activity, global::Android.OS.Bundle bundle)
 		{
+			AppContext = activity;
+			CurrentActivity = activity;
 		}
 	}
 }
